@@ -70,22 +70,25 @@ public class HsRollingFileAppenderTests : IDisposable
     }
 
     [Fact]
-    public void MinusOneNeverRollsAndAnUnreadableSizeFallsBackTo10KB()
+    public void AnUnreadableSizeFallsBackTo10KBAndMinusOneNeverRolls()
     {
         var file = Path.Combine(dir, "s.log");
-        var appender = Open(file, "-1");
+        var appender = Open(file, "junk");
         var line = new string('x', 1000);
         for (int i = 0; i < 11; i++)
         {
             appender.AppendLine(line);
         }
-        Assert.False(File.Exists(Path.Combine(dir, "s001.log")));
-        appender.MaximumFileSize = "junk";
+        Assert.Equal(10 * 1002, new FileInfo(Path.Combine(dir, "s001.log")).Length);
+        appender.MaximumFileSize = "-1";
         appender.ActivateOptions();
-        appender.AppendLine(line);
+        for (int i = 0; i < 11; i++)
+        {
+            appender.AppendLine(line);
+        }
         appender.Close();
-        Assert.Equal(1002, new FileInfo(file).Length);
-        Assert.Equal(11 * 1002, new FileInfo(Path.Combine(dir, "s001.log")).Length);
+        Assert.Equal(12 * 1002, new FileInfo(file).Length);
+        Assert.False(File.Exists(Path.Combine(dir, "s002.log")));
     }
 
     [Fact]

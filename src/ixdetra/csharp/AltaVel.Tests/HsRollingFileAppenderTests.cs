@@ -115,6 +115,22 @@ public class HsRollingFileAppenderTests : IDisposable
     }
 
     [Fact]
+    public void ALockLeftByAWriterThatDiedIsTakenOverAndFreed()
+    {
+        var file = Path.Combine(dir, "d.log");
+        var appender = Open(file);
+        var died = new Thread(() => new Mutex(false, @"Global\HsRollingFileAppender_" + file.Replace('/', '_')).WaitOne());
+        died.Start();
+        died.Join();
+        Logger(appender).Info("after");
+        var other = new Thread(() => appender.AppendLine("other"));
+        other.Start();
+        other.Join();
+        appender.Close();
+        Assert.Equal("after\r\nother\r\n", File.ReadAllText(file));
+    }
+
+    [Fact]
     public void CodeSetupTakesEventsAndRawLines()
     {
         var file = Path.Combine(dir, "c.log");

@@ -233,7 +233,16 @@ public class HsRollingFileAppender : AppenderSkeleton
     public void AppendLine(string line)
     {
         var txtStr = System.Text.Encoding.UTF8.GetBytes(line);
-        if (!fileLock.WaitOne(5000))
+        bool locked;
+        try
+        {
+            locked = fileLock.WaitOne(5000);
+        }
+        catch (AbandonedMutexException)
+        {
+            locked = true;
+        }
+        if (!locked)
         {
             Trace.WriteLine($"HsRollingFileAppender: Unable to get mutext, not logging to file!\r\n{line}");
             return;

@@ -232,7 +232,7 @@ public class HsRollingFileAppender : AppenderSkeleton
 
     public void AppendLine(string line)
     {
-        var txtStr = System.Text.Encoding.UTF8.GetBytes(line);
+        var bytes = Encoding.UTF8.GetBytes(line);
         bool locked;
         try
         {
@@ -259,7 +259,7 @@ public class HsRollingFileAppender : AppenderSkeleton
                 theFile = new FileStream(File, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
             }
 
-            if (theFile.Length + txtStr.Length > maximumFileSize)
+            if (theFile.Length + bytes.Length > maximumFileSize)
             {
                 RollFiles();
                 theFile.SetLength(0);
@@ -267,7 +267,7 @@ public class HsRollingFileAppender : AppenderSkeleton
             }
 
             theFile.Seek(0, SeekOrigin.End);
-            theFile.Write(txtStr, 0, txtStr.Length);
+            theFile.Write(bytes, 0, bytes.Length);
             if (!line.EndsWith("\r\n"))
             {
                 theFile.Write(lineBreak, 0, lineBreak.Length);

@@ -302,8 +302,7 @@ public class HsRollingFileAppender : AppenderSkeleton
 
     override protected void Append(LoggingEvent loggingEvent)
     {
-        var txtStr = this.RenderLoggingEvent(loggingEvent);
-        AppendLine(txtStr);
+        AppendLine(RenderLoggingEvent(loggingEvent));
     }
 
     protected override void OnClose()
